@@ -1,4 +1,5 @@
 using MailChatControl;
+using MailChatCore;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,9 +12,9 @@ namespace MailChat
     public partial class ChatMessageTabControl : UserControlMC
     {
         #region 初始化
-        public Dictionary<MCChat, ChatMessageControl> mChatControls;
-        public Dictionary<MCChat, TabItem> mChatToTabItem;
-        public Dictionary<MCChat, ChatWindow> mChatWindows;
+        public Dictionary<MCChat, ChatMessageControl> mChatControls = new Dictionary<MCChat, ChatMessageControl>();
+        public Dictionary<MCChat, TabItem> mChatToTabItem = new Dictionary<MCChat, TabItem>();
+        public Dictionary<MCChat, ChatWindow> mChatWindows = new Dictionary<MCChat, ChatWindow>();
 
 
         public void ClearSelected()
@@ -46,23 +47,67 @@ namespace MailChat
            DependencyProperty.Register("Chat", typeof(MCChat), typeof(ChatMessageTabControl), new PropertyMetadata(OnChatChanged));
         private static void OnChatChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
         {
+            ((ChatMessageTabControl)obj).SetChat((MCChat)e.NewValue);
         }
 
 
+        /// <summary>
+        /// 显示聊天：已弹出的激活其窗口，否则选中（没有时创建）其标签页；null 隐藏标签页
+        /// </summary>
         public void SetChat(MCChat mccChat)
         {
+            if (mccChat == null)
+            {
+                tbcMessage.Visibility = Visibility.Hidden;
+                return;
+            }
+            ChatWindow win = GetChatWindow(mccChat, false);
+            if (win != null)
+            {
+                ActivateWin(win);
+                return;
+            }
+            tbcMessage.SelectedItem = GetChatTabItem(mccChat);
+            tbcMessage.Visibility = Visibility.Visible;
         }
 
+        /// <summary>
+        /// 聊天在标签页与弹出窗口之间切换；关闭弹出窗口时聊天回到标签页
+        /// </summary>
         public void SwitchPopup(MCChat mccChat)
         {
+            ChatWindow win = GetChatWindow(mccChat, false);
+            if (win != null)
+            {
+                win.Close();
+                return;
+            }
+            TabItem ti = GetChatTabItem(mccChat);
+            ti.Content = null;
+            tbcMessage.Items.Remove(ti);
+            mChatToTabItem.Remove(mccChat);
+            GetChatWindow(mccChat, true).Show();
         }
         private ChatWindow GetChatWindow(MCChat mccChat, bool createNew)
         {
-            return null;
+            ChatWindow win;
+            if (!mChatWindows.TryGetValue(mccChat, out win) && createNew)
+            {
+                win = CreateChatWindow(mccChat, GetChatMessageControl(mccChat));
+                mChatWindows[mccChat] = win;
+            }
+            return win;
         }
         private ChatWindow CreateChatWindow(MCChat mccChat, ChatMessageControl cc)
         {
-            return null;
+            ChatWindow win = new ChatWindow(mccChat, cc) { Owner = Window.GetWindow(this) };
+            win.Closed += (s, e) =>
+            {
+                mChatWindows.Remove(mccChat);
+                win.Content = null;
+                SetChat(mccChat);
+            };
+            return win;
         }
 
         public void ActivateWin(ChatWindow win)
@@ -80,13 +125,31 @@ namespace MailChat
         /// <returns></returns>
         private TabItem GetChatTabItem(MCChat mccChat)
         {
-            return null;
+            TabItem ti;
+            if (!mChatToTabItem.TryGetValue(mccChat, out ti))
+            {
+                ti = CreateChatTabItem(mccChat);
+                mChatToTabItem[mccChat] = ti;
+                tbcMessage.Items.Add(ti);
+            }
+            return ti;
         }
         private TabItem CreateChatTabItem(MCChat mccChat)
         {
             TabItem ti = new TabItem();
-
+            ti.Header = mccChat;
+            ti.Content = GetChatMessageControl(mccChat);
             return ti;
+        }
+        private ChatMessageControl GetChatMessageControl(MCChat mccChat)
+        {
+            ChatMessageControl cc;
+            if (!mChatControls.TryGetValue(mccChat, out cc))
+            {
+                cc = new ChatMessageControl(mccChat);
+                mChatControls[mccChat] = cc;
+            }
+            return cc;
         }
         #endregion
         public ChatMessageTabControl()
@@ -96,6 +159,13 @@ namespace MailChat
 
         private void TbcMessage_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // SelectionChanged also bubbles up from the lists inside the tabs.
+            if (e.OriginalSource != tbcMessage) return;
+            TabItem ti = tbcMessage.SelectedItem as TabItem;
+            if (ti != null)
+            {
+                MailChatManager.Ins.SetCurrentChat((MCChat)ti.Header);
+            }
         }
 
     }

@@ -16,7 +16,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using MailChatControl;
 using Tools;
-using UmengAnalytics;
 
 namespace MailChat
 {
@@ -35,6 +34,16 @@ namespace MailChat
 
         MCChat mChat;
         static EmojiWindow ewWindow;
+
+        /// <summary>
+        /// 本面板的聊天（取自 DataContext）
+        /// </summary>
+        public MCChat Instance => mChat;
+
+        /// <summary>
+        /// 已通知对方"正在输入"
+        /// </summary>
+        bool mIsTyping;
 
         /// <summary>
         /// FIFO of paths; the timer tick removes one entry per second and stops once the queue is
@@ -92,6 +101,10 @@ namespace MailChat
 
                 case MCChat.BOX_BACKGROUND_PROPERTY_NAME:
                     MailChatControl.MCUtil.SetBoxLoadImage(Instance.BoxBackground, rtbTextBox);
+                    break;
+
+                case MCChat.QUOTE_ID_PROPERTY_NAME:
+                    UpdateQuote();
                     break;
 
                 default:
@@ -172,6 +185,17 @@ namespace MailChat
             ewWindow.Top = (btnEmoji.PointToScreen(new Point(0, 0)).Y - ewWindow.ActualHeight);
         }
 
+        /// <summary>
+        /// 输入框由空变为非空、或由非空变为空时，通知对方输入状态
+        /// </summary>
+        private void rtbTextBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            bool isTyping = rtbTextBox.InputText.Length > 0;
+            if (mChat == null || isTyping == mIsTyping || !Base.IsConnected) return;
+            mIsTyping = isTyping;
+            MailChatCore.MailChatManager.Ins.SendToChat(mChat, Base.AK_OPT_TYPING, isTyping ? "1" : "0");
+        }
+
 		private void EwWindow_SelectedEmojiChanged(object sender, EventArgs e)
 		{
             rtbTextBox.InsertTextInRun(MailChat.EmojiWindow.mSelectedEmojiInsertTag);
@@ -219,12 +243,12 @@ namespace MailChat
             {
                 strFilePath = sfd.FileName;
 
-                com.google.zxing.BarcodeReader reader = new com.google.zxing.BarcodeReader();
+                ZXing.BarcodeReader reader = new ZXing.BarcodeReader();
                 // Image.FromFile keeps the file locked until the image is disposed; the as-cast
                 // yields null for non-bitmap images.
                 System.Drawing.Bitmap img = System.Drawing.Image.FromFile(strFilePath) as System.Drawing.Bitmap;
                 // Decode returns null when no code is found, and then nothing is shown.
-                com.google.zxing.Result rt = reader.Decode(img);
+                ZXing.Result rt = reader.Decode(img);
                 if (rt != null)
                 {
                     new SendCardWindow(rt.Text).ShowDialog();
@@ -446,6 +470,7 @@ namespace MailChat
                 return;
             }
             mLastJitterTime = DateTime.Now;
+            MailChatCore.MailChatManager.Ins.SendToChat(Instance, Base.AK_OPT_SHAKE, string.Empty);
         }
 
         private void btnFile_Click(object sender, RoutedEventArgs e)
@@ -498,7 +523,9 @@ namespace MailChat
         /// <returns></returns>
         public static SendMessageControl GetChatControl(MCChat mccChat)
         {
-            return null;
+            SendMessageControl control;
+            mSendMessageDictionary.TryGetValue(mccChat, out control);
+            return control;
         }
         /// <summary>
         /// 获取对应的RichTextBox
@@ -507,7 +534,7 @@ namespace MailChat
         /// <returns></returns>
         public static RichTextBox GetChatRichTextBox(MCChat mccChat)
         {
-            return null;
+            return GetChatControl(mccChat)?.rtbTextBox;
         }
 
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -516,6 +543,7 @@ namespace MailChat
             if (this.DataContext is MCChat)
             {
                 mChat = (MCChat)this.DataContext;
+                mSendMessageDictionary[mChat] = this;
 
                 mChat.PropertyChanged -= MChat_PropertyChanged;
                 mChat.PropertyChanged += MChat_PropertyChanged;
@@ -590,13 +618,13 @@ namespace MailChat
 
         private bool CheckAllowSendMessage(bool alert)
         {
-            // For one-to-one chats, offline or a removed contact blocks sending; the alert always
-            // reports the offline text.
+            // For one-to-one chats, offline or a removed contact blocks sending; the alert names
+            // both reasons.
             if (!Instance.IsGroup && (!Base.IsConnected || !Instance.ReceiveUserIsExist))
             {
                 if (alert)
                 {
-                    MessageWindow.ShowMessage(Base.NET_NO_CONNECT, MessageBoxImage.Information);
+                    MessageWindow.ShowMessage(Base.MSG_NET_NO_CONNECT_OR_NO_EXISTS_CONTACTS, MessageBoxImage.Information);
                 }
                 return false;
             }
@@ -685,11 +713,17 @@ namespace MailChat
 
         public static void DelayCheckedChatFocus()
         {
+            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(CheckedChatFocus));
         }
 
 
         public static void CheckedChatFocus()
         {
+            MCChat chat = MailChatCore.MailChatManager.Ins.CurrentChat;
+            if (chat != null)
+            {
+                GetChatRichTextBox(chat)?.Focus();
+            }
         }
 
         private void MChat_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -747,6 +781,11 @@ namespace MailChat
         }
         private void SendLog()
         {
+            if (!Directory.Exists(DebugTools.LOG_FOLDER))
+            {
+                Directory.CreateDirectory(DebugTools.LOG_FOLDER);
+            }
+            SendFile(DebugTools.LOG_FOLDER);
         }
 
         private void btnSendMoreLog_Click(object sender, RoutedEventArgs e)
@@ -776,22 +815,28 @@ namespace MailChat
 
         private void ChatMessageLogWindow_IsShowChanged(object sender, EventArgs e)
         {
+            RefreshBtnMessageBox();
         }
 
         private void btnMessageBox_Click(object sender, RoutedEventArgs e)
         {
+            ChatMessageLogWindow.Switch(mChat);
         }
 
         public void RefreshBtnMessageBox()
         {
+            btnMessageBox.Content = ChatMessageLogWindow.IsShow ? "关闭记录" : "消息记录";
         }
 
         private void cbNoDisturb_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            mChat.NotDisturb = cbNoDisturb.SelectedIndex == 1;
+            mChat.SendNotDisturb();
         }
 
         private void tbtnPopup_Click(object sender, RoutedEventArgs e)
         {
+            ((MainWindow)Application.Current.MainWindow).tabChat.SwitchPopup(Instance);
         }
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)
@@ -810,6 +855,7 @@ namespace MailChat
 
             // Displays the name but stores the "<@!id>" token that is sent.
             rtbTextBox.InsertAt(name, "<@!" + id + ">");
+            popupAts.IsOpen = false;
         }
 
         #endregion
@@ -818,9 +864,33 @@ namespace MailChat
 
         private void InitAutoComplete()
         {
+            rtbTextBox.IntellisenseMarkTyped -= RtbTextBox_IntellisenseMarkTyped;
+            rtbTextBox.IntellisenseMarkTyped += RtbTextBox_IntellisenseMarkTyped;
+            if (!mChat.IsGroup) return;
+
+            // 提及列表：所有人、小助手和群管理员（Tag 为其在 Admins 中的序号）
+            StackPanel items = (StackPanel)popupAts.Child;
+            items.Children.Clear();
+            items.Children.Add(new MenuItem { Header = "@所有人", Tag = Base.ALL_MEMBES });
+            items.Children.Add(new MenuItem { Header = "小助手", Tag = Base.USERNICKNAME_TAG });
+            for (int i = 0; i < mChat.Admins.Count; i++)
+            {
+                items.Children.Add(new MenuItem { Header = mChat.Admins[i].RemarkName, Tag = i });
+            }
         }
+
+        private void RtbTextBox_IntellisenseMarkTyped(object sender, EventArgs e)
+        {
+            if (mChat.IsGroup)
+            {
+                popupAts.IsOpen = true;
+            }
+        }
+
         private void Group_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
+            InitAutoComplete();
+            lblBanned.Visibility = mChat.PublishMessageBtnCanClick ? Visibility.Collapsed : Visibility.Visible;
         }
 
         #endregion
@@ -850,21 +920,32 @@ namespace MailChat
         /// <param name="e"></param>
         private void screenshotToggleButton_Click(object sender, RoutedEventArgs e)
         {
+            menuScreenshot.PlacementTarget = screenshotToggleButton;
+            menuScreenshot.IsOpen = true;
         }
 
         private void screenshotToggleButton_Initialized(object sender, EventArgs e)
         {
+            MenuItem hideWindow = new MenuItem { Header = "隐藏当前窗口截图" };
+            hideWindow.Click += btnScreenshot_Click;
+            MenuItem keepWindow = new MenuItem { Header = "不隐藏窗口截图" };
+            keepWindow.Click += (s, args) => screenShotWithoutWindow();
+            menuScreenshot.Items.Add(hideWindow);
+            menuScreenshot.Items.Add(keepWindow);
         }
 
 
         // 截图窗口关闭事件
         private void menuScreenshot_Closed(object sender, RoutedEventArgs e)
         {
+            screenshotToggleButton.IsChecked = false;
         }
 
         // 截图 - 截所有图
         private void screenShotWithoutWindow()
         {
+            if (!CheckAllowSendMessage(true)) return;
+            StartWork(null);
         }
 
         // 截图执行：截取鼠标所在屏幕的工作区，保存后恢复窗口并选择发送
@@ -904,6 +985,9 @@ namespace MailChat
         /// </summary>
         public void UpdateQuote()
         {
+            MCCommand quoted = Instance.Messages.FirstOrDefault(m => m.Id == Instance.QuoteId);
+            bdQuote.Visibility = quoted != null ? Visibility.Visible : Visibility.Collapsed;
+            tbQuoteMessage.Text = quoted?.ToString();
         }
 
         /// <summary>
@@ -921,6 +1005,7 @@ namespace MailChat
 
         private void btnMultiSelection_Click(object sender, RoutedEventArgs e)
         {
+            Instance.IsMultiSelection = ((ToggleButton)sender).IsChecked == true;
         }
 	}
 
