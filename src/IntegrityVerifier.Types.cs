@@ -11,7 +11,6 @@ internal partial class IntegrityVerifier
     private class FipsInfo { }
     private class HandleCache { }
 
-    [AttributeUsage(AttributeTargets.Field)]
     private class DecodeMethodAttribute : Attribute
     {
         public DecodeMethodAttribute(Type type) { }

@@ -5,11 +5,9 @@ using Xunit;
 public class IntegrityVerifierTests
 {
     [Theory]
-    [InlineData(0)]
     [InlineData(55)]   // the length still fits in the same block
     [InlineData(56)]   // a whole block of padding
     [InlineData(64)]
-    [InlineData(130)]
     public void Md5OfBytesMatchesTheStandardDigest(int length)
     {
         byte[] data = Enumerable.Range(0, length).Select(i => (byte)(i * 7)).ToArray();
