@@ -34,7 +34,7 @@ namespace MailChat
                 MCChat chat = new MCChat { Id = group[0], ClientId = sConfig.Id, mGroup = new MCGroup() };
                 foreach (string admin in group[1].Split(','))
                 {
-                    chat.Admins.Add(new UserGroup { RemarkName = admin });
+                    chat.Admins.Add(new UserGroup { UserId = admin, RemarkName = admin });
                 }
                 manager.Chats.Add(chat);
             }

@@ -164,13 +164,14 @@ namespace MailChat
         private void btnEmoji_Click(object sender, RoutedEventArgs e)
         {
             // The emoji window is static and shared by every chat panel, so its handler is hooked
-            // only once, when the window is created.
+            // only once, when the window is created; its Tag names the panel that opened it last.
             if (ewWindow == null)
             {
                 ewWindow = new EmojiWindow();
 				ewWindow.SelectedEmojiChanged += EwWindow_SelectedEmojiChanged;
             }
 
+            ewWindow.Tag = this;
             ewWindow.ShowInTaskbar = false;
             // Show() runs before the position is set because ActualWidth/ActualHeight stay 0 until
             // the window has been laid out.
@@ -198,7 +199,7 @@ namespace MailChat
 
 		private void EwWindow_SelectedEmojiChanged(object sender, EventArgs e)
 		{
-            rtbTextBox.InsertTextInRun(MailChat.EmojiWindow.mSelectedEmojiInsertTag);
+            ((SendMessageControl)((Window)sender).Tag).rtbTextBox.InsertTextInRun(MailChat.EmojiWindow.mSelectedEmojiInsertTag);
         }
 
         private void rtbTextBox_LostFocus(object sender, RoutedEventArgs e)
@@ -249,6 +250,7 @@ namespace MailChat
                 System.Drawing.Bitmap img = System.Drawing.Image.FromFile(strFilePath) as System.Drawing.Bitmap;
                 // Decode returns null when no code is found, and then nothing is shown.
                 ZXing.Result rt = reader.Decode(img);
+                img?.Dispose();
                 if (rt != null)
                 {
                     new SendCardWindow(rt.Text).ShowDialog();
@@ -619,12 +621,12 @@ namespace MailChat
         private bool CheckAllowSendMessage(bool alert)
         {
             // For one-to-one chats, offline or a removed contact blocks sending; the alert names
-            // both reasons.
+            // the reason.
             if (!Instance.IsGroup && (!Base.IsConnected || !Instance.ReceiveUserIsExist))
             {
                 if (alert)
                 {
-                    MessageWindow.ShowMessage(Base.MSG_NET_NO_CONNECT_OR_NO_EXISTS_CONTACTS, MessageBoxImage.Information);
+                    MessageWindow.ShowMessage(!Base.IsConnected ? Base.NET_NO_CONNECT : Base.NOT_EXIST_CONTACTS, MessageBoxImage.Information);
                 }
                 return false;
             }
@@ -700,7 +702,6 @@ namespace MailChat
             if (mChat.IsTyping && mChat.IsCurrentChat)
             {
                 lblTopic.Text = Base.NCGS("zyZn");
-                btnImage.Focus();
             }
             else
             {
@@ -756,17 +757,17 @@ namespace MailChat
 
         private void RefreshIsChecked()
         {
-            if (mChat.IsCurrentChat)
+            if (!mChat.IsCurrentChat)
             {
-                btnPublish.IsTabStop = true;
+                btnPublish.IsTabStop = false;
             }
             else
             {
-                // Every registered panel leaves the tab order so focus lands on this panel's send
-                // button.
+                // Every registered panel's send button leaves the tab order so focus lands on this
+                // panel's send button.
                 foreach (SendMessageControl ele in mSendMessageDictionary.Values)
                 {
-                    ele.IsTabStop = false;
+                    ele.btnPublish.IsTabStop = false;
                 }
                 btnPublish.IsTabStop = true;
                 this.btnPublish.Focus();
@@ -851,9 +852,13 @@ namespace MailChat
             else if (id == Base.USERNICKNAME_TAG)
                 name = "小助手";
             else
-                name = ((ObservableCollection<UserGroup>)mChat.Admins)[int.Parse(id)].RemarkName;
+            {
+                UserGroup admin = ((ObservableCollection<UserGroup>)mChat.Admins)[int.Parse(id)];
+                name = admin.RemarkName;
+                id = admin.UserId;
+            }
 
-            // Displays the name but stores the "<@!id>" token that is sent.
+            // Displays the name but stores the "<@!id>" token (an admin's user id) that is sent.
             rtbTextBox.InsertAt(name, "<@!" + id + ">");
             popupAts.IsOpen = false;
         }

@@ -122,6 +122,7 @@ namespace MailChat
     /// </summary>
     public class UserGroup
     {
+        public string UserId { get; set; }
         public string RemarkName { get; set; }
         /// <summary>
         /// 禁言到此时间（UTC）为止
