@@ -364,14 +364,15 @@ internal partial class IntegrityVerifier
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     internal static void HashStream(HashAlgorithm algorithm, Stream stream, uint length, byte[] buffer)
     {
-        // Reads exactly length bytes in buffer-sized chunks. With length 10000 and a 4096-byte
-        // buffer, the chunks are 4096, 4096 and 1808.
+        // Reads exactly length bytes in buffer-sized chunks, throwing if the stream ends first.
+        // With length 10000 and a 4096-byte buffer, the chunks are 4096, 4096 and 1808.
         while (length > 0)
         {
             // The comparison is done in uint so lengths above int.MaxValue still pick the buffer
             // size.
             int count = (int)((length <= buffer.Length) ? length : (uint)buffer.Length);
-            stream.Read(buffer, 0, count);
+            count = stream.Read(buffer, 0, count);
+            if (count == 0) throw new EndOfStreamException();
             // Only blocks are fed here. The caller must finish with TransformFinalBlock before
             // reading Hash.
             HashBlock(algorithm, buffer, 0, count);

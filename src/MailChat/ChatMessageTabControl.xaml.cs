@@ -24,11 +24,12 @@ namespace MailChat
         }
         public void ClearCache(bool clearCurrent)
         {
-            // With clearCurrent the tabs are removed and the tab control hidden; the control cache
-            // is always emptied.
+            // With clearCurrent the tabs (and their map) are removed and the tab control hidden; the
+            // control cache is always emptied.
             if (clearCurrent)
             {
                 tbcMessage.Items.Clear();
+                mChatToTabItem.Clear();
                 tbcMessage.Visibility = Visibility.Hidden;
             }
             mChatControls.Clear();
