@@ -23,7 +23,7 @@ internal partial class IntegrityVerifier
     private static bool isVerified;
     private static int version;
     [DecodeMethodAttribute(typeof(DecodeMethodAttribute.DecodeProvider<object>[]))]
-    private static bool firstrundone;
+    private static bool firstRunDone;
     private static ResultHolder resultHolder;
     private static KeyMaterial keyMaterial;
     private static ModuleInfo moduleInfo;
@@ -46,10 +46,10 @@ internal partial class IntegrityVerifier
     private static IntPtr imageHandle;
     private static IntPtr functionPointer;
     [DllImport("kernel32", EntryPoint = "LoadLibrary")]
-    public static extern IntPtr LoadLibrary(string p0);
+    public static extern IntPtr LoadLibrary(string fileName);
 
     [DllImport("kernel32", CharSet = CharSet.Ansi, EntryPoint = "GetProcAddress")]
-    public static extern IntPtr GetProcAddress(IntPtr p0, string p1);
+    public static extern IntPtr GetProcAddress(IntPtr module, string procName);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     static IntegrityVerifier()
@@ -90,7 +90,7 @@ internal partial class IntegrityVerifier
         isVerified = false;
         entryCount = 0;
         functionPointer = IntPtr.Zero;
-        firstrundone = false;
+        firstRunDone = false;
         Registry = new Hashtable();
         keyMaterial = null;
         moduleInfo = null;
@@ -350,7 +350,7 @@ internal partial class IntegrityVerifier
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    internal static byte[] ComputeHash2(byte[] data)
+    internal static byte[] ComputeMd5Hash(byte[] data)
     {
         // MD5CryptoServiceProvider is not FIPS-approved and fails under enforcement, so the
         // built-in MD5 is used there. Both paths return the same 16-byte digest.

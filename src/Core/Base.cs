@@ -37,7 +37,7 @@ namespace MailChat
         /// 没有引用
         /// </summary>
         public const string NULL_VALUE = "0";
-        public const string ALL_MEMBES = "all";
+        public const string ALL_MEMBERS = "all";
         public const string USERNICKNAME_TAG = "helper";
         public const string XML_EXTENSION = ".xml";
         public static readonly string STRTEMPFOLDERPATH = Path.Combine(Path.GetTempPath(), "MailChat");
@@ -52,6 +52,6 @@ namespace MailChat
         /// <summary>
         /// 消息在线路上的形式：换行统一为 "\n"
         /// </summary>
-        public static string ConvertMessageCdoe(string text) => text.Replace("\r\n", "\n").Replace('\r', '\n');
+        public static string ConvertMessageCode(string text) => text.Replace("\r\n", "\n").Replace('\r', '\n');
     }
 }

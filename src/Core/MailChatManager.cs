@@ -62,7 +62,7 @@ namespace MailChatCore
         /// </summary>
         public void SendToChat(MCChat chat, string type, string text)
         {
-            Sock.Send(new MCCommand { Type = type, From = UserId, To = chat.ReceiveId, Text = text, Mutiple = chat.IsMultiSelection ? "1" : "0" });
+            Sock.Send(new MCCommand { Type = type, From = UserId, To = chat.ReceiveId, Text = text, Multiple = chat.IsMultiSelection ? "1" : "0" });
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace MailChatCore
             MCChat chat = CurrentChat;
             if (chat == null) return;
             string outStr;
-            CrashReporterHelper.SendOxComToBack(out outStr, chat.ReceiveId, UserId, messageType, text, null, chat.PopQuoteId(), "0", chat.IsMultiSelection ? "1" : "0", data);
+            CrashReporterHelper.SendCommandToServer(out outStr, chat.ReceiveId, UserId, messageType, text, null, chat.PopQuoteId(), "0", chat.IsMultiSelection ? "1" : "0", data);
         }
 
         /// <summary>

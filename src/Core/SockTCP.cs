@@ -25,7 +25,7 @@ namespace MailChat
         public Dictionary<string, string> Ats { get; set; }
         public string QuoteId { get; set; }
         public string InfoId { get; set; }
-        public string Mutiple { get; set; }
+        public string Multiple { get; set; }
         /// <summary>
         /// 文件内容（Base64）
         /// </summary>
@@ -118,9 +118,9 @@ namespace MailChat
         /// <summary>
         /// 由参数组成一条命令，写到服务器连接上；outStr 为这条命令
         /// </summary>
-        public static bool SendOxComToBack(out string outStr, string toId, string sendName, string messageType, string messages, Dictionary<string, string> ats, string quoteId, string infoid, string mutiple, string data = null)
+        public static bool SendCommandToServer(out string outStr, string toId, string sendName, string messageType, string messages, Dictionary<string, string> ats, string quoteId, string infoid, string multiple, string data = null)
         {
-            MCCommand command = new MCCommand { Type = messageType, From = sendName, To = toId, Text = messages, Ats = ats, QuoteId = quoteId, InfoId = infoid, Mutiple = mutiple, Data = data };
+            MCCommand command = new MCCommand { Type = messageType, From = sendName, To = toId, Text = messages, Ats = ats, QuoteId = quoteId, InfoId = infoid, Multiple = multiple, Data = data };
             outStr = command.ToLine();
             return MailChatManager.Ins.Sock.Send(command);
         }

@@ -49,7 +49,7 @@ namespace MailChat
         /// FIFO of paths; the timer tick removes one entry per second and stops once the queue is
         /// empty.
         /// </summary>
-        Queue<string> mTextMemenyFilePatah;
+        Queue<string> mTextMemenyFilePath;
         DispatcherTimer mTextMemenyTimer;
         DateTime mLastJitterTime;
 
@@ -235,14 +235,14 @@ namespace MailChat
         {
             String strFilePath = string.Empty;
 
-            System.Windows.Forms.OpenFileDialog sfd = new System.Windows.Forms.OpenFileDialog();
-            sfd.InitialDirectory =
+            System.Windows.Forms.OpenFileDialog ofd = new System.Windows.Forms.OpenFileDialog();
+            ofd.InitialDirectory =
             Directory.GetCurrentDirectory();
-            sfd.Filter =
+            ofd.Filter =
             "(*.png,*.jpg,*.gif)|*.png;*.jpg;*.gif|所有文件(*.*)|*.*";
-            if (sfd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                strFilePath = sfd.FileName;
+                strFilePath = ofd.FileName;
 
                 ZXing.BarcodeReader reader = new ZXing.BarcodeReader();
                 // Image.FromFile keeps the file locked until the image is disposed; the as-cast
@@ -316,8 +316,8 @@ namespace MailChat
         {
             // Dequeue throws if the queue is empty, so the timer must be stopped once the count
             // reaches 0.
-            mTextMemenyFilePatah.Dequeue();
-            if (mTextMemenyFilePatah.Count <= 0)
+            mTextMemenyFilePath.Dequeue();
+            if (mTextMemenyFilePath.Count <= 0)
             {
                 mTextMemenyTimer.Stop();
 
@@ -345,7 +345,7 @@ namespace MailChat
                 {
                     // The message is converted before the emptiness check, so input that converts
                     // to whitespace only is rejected.
-                    string text = Base.ConvertMessageCdoe(rtbTextBox.InputText);
+                    string text = Base.ConvertMessageCode(rtbTextBox.InputText);
                     {
                         if (!string.IsNullOrWhiteSpace(text))
                         {
@@ -420,8 +420,8 @@ namespace MailChat
                         // message only; "1"/"0" marks a multi-chat send.
                         string rStr = string.Empty,
                             quoteId = Instance.PopQuoteId(),
-                            mutiple = Instance.IsMultiSelection ? "1" : "0";
-                        CrashReporterHelper.SendOxComToBack(outStr: out rStr, toId: Instance.ReceiveId, sendName: MainWindow.sConfig.Id, messageType: Base.AK_OPT_SENDMESSAGE, messages: strText, ats: ats, quoteId: quoteId, infoid: "0", mutiple: mutiple);
+                            multiple = Instance.IsMultiSelection ? "1" : "0";
+                        CrashReporterHelper.SendCommandToServer(outStr: out rStr, toId: Instance.ReceiveId, sendName: MainWindow.sConfig.Id, messageType: Base.AK_OPT_SENDMESSAGE, messages: strText, ats: ats, quoteId: quoteId, infoid: "0", multiple: multiple);
                     }
                     else
                     {
@@ -637,7 +637,7 @@ namespace MailChat
                     // A per-member speak time (UTC) takes precedence; without it the group-wide
                     // AllBanned flag decides.
                     var message = Instance.mGroup.uginfo != null
-                        ? Instance.mGroup.uginfo.SpeachTime <= MELBEVIKTimer.DateTimeToUniversalTime(DateTime.Now)
+                        ? Instance.mGroup.uginfo.SpeechTime <= MELBEVIKTimer.DateTimeToUniversalTime(DateTime.Now)
                         : Instance.mGroup.AllBanned != "1";
                     return message;
                 }
@@ -665,7 +665,7 @@ namespace MailChat
                 {
                     if (Instance.mGroup.uginfo != null)
                     {
-                        isCanPublish = Instance.mGroup.uginfo.SpeachTime <= MELBEVIKTimer.DateTimeToUniversalTime(DateTime.Now);
+                        isCanPublish = Instance.mGroup.uginfo.SpeechTime <= MELBEVIKTimer.DateTimeToUniversalTime(DateTime.Now);
                     }
                     else
                     {
@@ -847,7 +847,7 @@ namespace MailChat
             string id = (sender as MenuItem).Tag.ToString();
             string name;
 
-            if (id == Base.ALL_MEMBES)
+            if (id == Base.ALL_MEMBERS)
                 name = "@所有人";
             else if (id == Base.USERNICKNAME_TAG)
                 name = "小助手";
@@ -876,7 +876,7 @@ namespace MailChat
             // 提及列表：所有人、小助手和群管理员（Tag 为其在 Admins 中的序号）
             StackPanel items = (StackPanel)popupAts.Child;
             items.Children.Clear();
-            items.Children.Add(new MenuItem { Header = "@所有人", Tag = Base.ALL_MEMBES });
+            items.Children.Add(new MenuItem { Header = "@所有人", Tag = Base.ALL_MEMBERS });
             items.Children.Add(new MenuItem { Header = "小助手", Tag = Base.USERNICKNAME_TAG });
             for (int i = 0; i < mChat.Admins.Count; i++)
             {

@@ -66,7 +66,7 @@ namespace MailChat
         /// 群聊中禁言（全员禁言，或本人的禁言时间未到）时为 false
         /// </summary>
         public bool PublishMessageBtnCanClick => !IsGroup || (mGroup.uginfo != null
-            ? mGroup.uginfo.SpeachTime <= MELBEVIKTimer.DateTimeToUniversalTime(DateTime.Now)
+            ? mGroup.uginfo.SpeechTime <= MELBEVIKTimer.DateTimeToUniversalTime(DateTime.Now)
             : mGroup.AllBanned != "1");
 
         /// <summary>
@@ -127,6 +127,6 @@ namespace MailChat
         /// <summary>
         /// 禁言到此时间（UTC）为止
         /// </summary>
-        public DateTime SpeachTime { get; set; }
+        public DateTime SpeechTime { get; set; }
     }
 }

@@ -45,7 +45,7 @@ namespace Tools
     public static class MELBEVIKTimer
     {
         /// <summary>
-        /// 时间的 UTC 形式，与 UserGroup.SpeachTime 同一尺度
+        /// 时间的 UTC 形式，与 UserGroup.SpeechTime 同一尺度
         /// </summary>
         public static DateTime DateTimeToUniversalTime(DateTime time) => time.ToUniversalTime();
     }

@@ -88,8 +88,8 @@ public class ChatServer
                 NotDisturb[from + "/" + to] = (string)command["Text"];
                 return;
         }
-        // A "," list when mutiple is "1"; a group id stands for its members.
-        string[] ids = (string)command["Mutiple"] == "1" ? to.Split(',') : new[] { to };
+        // A "," list when multiple is "1"; a group id stands for its members.
+        string[] ids = (string)command["Multiple"] == "1" ? to.Split(',') : new[] { to };
         HashSet<string> targets = new HashSet<string>(ids.SelectMany(id => mGroups.TryGetValue(id, out HashSet<string> members) ? members : new HashSet<string> { id }));
         targets.Remove(from);
         // Messages get an id and are echoed to the sender; typing and shake are only relayed.

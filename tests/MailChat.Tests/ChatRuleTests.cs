@@ -20,10 +20,10 @@ public class ChatRuleTests
         MCChat chat = new MCChat { mGroup = new MCGroup { AllBanned = "1" } };
         Assert.False(chat.PublishMessageBtnCanClick);
         // the member's own speak time wins over the group-wide ban
-        chat.mGroup.uginfo = new UserGroup { SpeachTime = DateTime.UtcNow.AddMinutes(-1) };
+        chat.mGroup.uginfo = new UserGroup { SpeechTime = DateTime.UtcNow.AddMinutes(-1) };
         Assert.True(chat.PublishMessageBtnCanClick);
         chat.mGroup.AllBanned = "0";
-        chat.mGroup.uginfo.SpeachTime = DateTime.UtcNow.AddMinutes(10);
+        chat.mGroup.uginfo.SpeechTime = DateTime.UtcNow.AddMinutes(10);
         Assert.False(chat.PublishMessageBtnCanClick);
         Assert.True(new MCChat().PublishMessageBtnCanClick);
     }
@@ -31,8 +31,8 @@ public class ChatRuleTests
     [Fact]
     public void MessageTextGetsOneKindOfLineBreak()
     {
-        Assert.Equal("a\nb\nc\n", Base.ConvertMessageCdoe("a\r\nb\rc\n"));
-        Assert.True(string.IsNullOrWhiteSpace(Base.ConvertMessageCdoe(" \r\n\t")));
+        Assert.Equal("a\nb\nc\n", Base.ConvertMessageCode("a\r\nb\rc\n"));
+        Assert.True(string.IsNullOrWhiteSpace(Base.ConvertMessageCode(" \r\n\t")));
     }
 
     [Fact]

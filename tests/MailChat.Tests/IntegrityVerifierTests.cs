@@ -12,7 +12,7 @@ public class IntegrityVerifierTests
     {
         byte[] data = Enumerable.Range(0, length).Select(i => (byte)(i * 7)).ToArray();
         Assert.Equal(MD5.HashData(data), IntegrityVerifier.ComputeMd5(data));
-        Assert.Equal(MD5.HashData(data), IntegrityVerifier.ComputeHash2(data));
+        Assert.Equal(MD5.HashData(data), IntegrityVerifier.ComputeMd5Hash(data));
     }
 
     [Fact]

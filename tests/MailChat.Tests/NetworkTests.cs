@@ -6,7 +6,7 @@ using Xunit;
 
 /// <summary>
 /// The stub chat server on loopback, with three logged-in clients: alice (the client's own
-/// MailChatManager.Ins, which SendOxComToBack writes through), bob and carol.
+/// MailChatManager.Ins, which SendCommandToServer writes through), bob and carol.
 /// </summary>
 public class Network
 {
@@ -60,7 +60,7 @@ public class NetworkTests : IClassFixture<Network>
         int mark = atBob.Mark;
         string outStr;
         Dictionary<string, string> ats = new Dictionary<string, string> { { "<@!all>", "@所有人" } };
-        Assert.True(CrashReporterHelper.SendOxComToBack(out outStr, "bob", "alice", Base.AK_OPT_SENDMESSAGE, "你好\nbob", ats, "7", "0", "0"));
+        Assert.True(CrashReporterHelper.SendCommandToServer(out outStr, "bob", "alice", Base.AK_OPT_SENDMESSAGE, "你好\nbob", ats, "7", "0", "0"));
         Assert.Contains("你好", outStr);
 
         Network.WaitUntil(() => atBob.Messages.Any(m => m.Text == "你好\nbob"));
@@ -78,7 +78,7 @@ public class NetworkTests : IClassFixture<Network>
     public void GroupMessageReachesEveryMember()
     {
         string outStr;
-        CrashReporterHelper.SendOxComToBack(out outStr, "team", "alice", Base.AK_OPT_SENDMESSAGE, "开会", null, Base.NULL_VALUE, "0", "0");
+        CrashReporterHelper.SendCommandToServer(out outStr, "team", "alice", Base.AK_OPT_SENDMESSAGE, "开会", null, Base.NULL_VALUE, "0", "0");
         Network.WaitUntil(() => Network.Chat(net.Bob, "team").Messages.Any(m => m.Text == "开会"));
         Network.WaitUntil(() => Network.Chat(net.Carol, "team").Messages.Any(m => m.Text == "开会"));
         Assert.DoesNotContain(Network.Chat(net.Bob, "alice").Messages, m => m.Text == "开会");
@@ -92,7 +92,7 @@ public class NetworkTests : IClassFixture<Network>
         chat.IsMultiSelection = true;
         Assert.Equal("bob,carol", chat.ReceiveId);
         string outStr;
-        CrashReporterHelper.SendOxComToBack(out outStr, chat.ReceiveId, "alice", Base.AK_OPT_SENDMESSAGE, "群发", null, Base.NULL_VALUE, "0", "1");
+        CrashReporterHelper.SendCommandToServer(out outStr, chat.ReceiveId, "alice", Base.AK_OPT_SENDMESSAGE, "群发", null, Base.NULL_VALUE, "0", "1");
         chat.IsMultiSelection = false;
         Network.WaitUntil(() => Network.Chat(net.Bob, "alice").Messages.Any(m => m.Text == "群发"));
         Network.WaitUntil(() => Network.Chat(net.Carol, "alice").Messages.Any(m => m.Text == "群发"));
@@ -120,7 +120,7 @@ public class NetworkTests : IClassFixture<Network>
     public void FileIsSavedInTheFilesFolderAndListedByName()
     {
         string outStr;
-        CrashReporterHelper.SendOxComToBack(out outStr, "carol", "alice", Base.AK_OPT_SENDFILE, "notes.txt", null, Base.NULL_VALUE, "0", "0", Convert.ToBase64String(new byte[] { 1, 2, 3 }));
+        CrashReporterHelper.SendCommandToServer(out outStr, "carol", "alice", Base.AK_OPT_SENDFILE, "notes.txt", null, Base.NULL_VALUE, "0", "0", Convert.ToBase64String(new byte[] { 1, 2, 3 }));
         Network.WaitUntil(() => Network.Chat(net.Carol, "alice").Messages.Any(m => m.Text == "notes.txt"));
         // alice's echo is saved to the same folder in this one process
         Network.WaitUntil(() => Network.Chat(net.Alice, "carol").Messages.Any(m => m.Text == "notes.txt"));
