@@ -146,7 +146,7 @@ internal partial class IntegrityVerifier
         // 0-7 at totalLength - 8.
         for (int byteIndex = 8; byteIndex > 0; byteIndex--)
         {
-            padded[(int)(totalLength - (long)byteIndex)] = (byte)(bitLength >> (8 - byteIndex) * 8 & 255uL);
+            padded[(int)(totalLength - byteIndex)] = (byte)(bitLength >> (8 - byteIndex) * 8 & 255uL);
         }
         int wordCount = padded.Length * 8 / 32;
         uint stateA = 1732584193u;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -365,10 +364,9 @@ namespace MailChat
                 {
                     // Picks the reason to show: offline, then contact removed, otherwise a generic
                     // refusal (for example group mute).
-                    var err = Base.IsConnected
+                    ShowAlertMessage(Base.IsConnected
                         ? (!Instance.ReceiveUserIsExist ? Base.NCGS("RWvP") : Base.NCGS("YCy6"))
-                        : Base.NCGS("pN74");
-                    ShowAlertMessage(err);
+                        : Base.NCGS("pN74"));
                 }
             }
             catch (Exception ex)
@@ -425,8 +423,7 @@ namespace MailChat
                     }
                     else
                     {
-                        var err = !Instance.ReceiveUserIsExist ? Base.NOT_EXIST_CONTACTS : Base.MCHAT_NO_ALLOW_SEND_MSG;
-                        ShowAlertMessage(err);
+                        ShowAlertMessage(!Instance.ReceiveUserIsExist ? Base.NOT_EXIST_CONTACTS : Base.MCHAT_NO_ALLOW_SEND_MSG);
                     }
                 }
                 else
@@ -465,7 +462,7 @@ namespace MailChat
         private void btnJitter_Click(object sender, RoutedEventArgs e)
         {
             //检查是否允许发送
-            if (this.CheckAllow() == false || this.CheckAllow() == false) return;
+            if (!this.CheckAllow()) return;
             //为了不扰民，太频繁了不能点
             if (DateTime.Now - mLastJitterTime < TimeSpan.FromSeconds(5))
             {
@@ -636,10 +633,9 @@ namespace MailChat
                 {
                     // A per-member speak time (UTC) takes precedence; without it the group-wide
                     // AllBanned flag decides.
-                    var message = Instance.mGroup.uginfo != null
+                    return Instance.mGroup.uginfo != null
                         ? Instance.mGroup.uginfo.SpeechTime <= MELBEVIKTimer.DateTimeToUniversalTime(DateTime.Now)
                         : Instance.mGroup.AllBanned != "1";
-                    return message;
                 }
 
 
@@ -684,8 +680,7 @@ namespace MailChat
         private bool CheckAllow()
         {
             // Short-circuits: the alerting check runs only when connected and the contact exists.
-            var s = Base.IsConnected && Instance.ReceiveUserIsExist && this.CanPublish && CheckAllowSendMessage(true);
-            return s;
+            return Base.IsConnected && Instance.ReceiveUserIsExist && this.CanPublish && CheckAllowSendMessage(true);
         }
 
         private void RefreshChat()
@@ -853,7 +848,7 @@ namespace MailChat
                 name = "小助手";
             else
             {
-                UserGroup admin = ((ObservableCollection<UserGroup>)mChat.Admins)[int.Parse(id)];
+                UserGroup admin = mChat.Admins[int.Parse(id)];
                 name = admin.RemarkName;
                 id = admin.UserId;
             }
